@@ -54,8 +54,9 @@ namespace Agilent.B1500.Test.Products
 			warmerDelay = TimeSpan.FromSeconds( 1.0 );
 
 			// The warm-up thread starts with every instance and never ends, so each created set
-			// keeps one waiting thread for the life of the process.
-			new Thread( new ThreadStart( warmerProcedure ) ){ Priority=ThreadPriority.BelowNormal }.Start();
+			// keeps one waiting thread for the life of the process; as a background thread it does
+			// not keep the process from exiting.
+			new Thread( new ThreadStart( warmerProcedure ) ){ Priority=ThreadPriority.BelowNormal, IsBackground=true }.Start();
 		}
 
 		public OnhandSetupList.Binding[] Bindings

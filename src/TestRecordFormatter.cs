@@ -118,5 +118,12 @@ namespace Agilent.B1500.Test.Products
             return arguments;
         }
         #endregion
+
+        #region Fields
+
+        private bool customizing;
+        private string customFormat;
+
+        #endregion
     }
 }

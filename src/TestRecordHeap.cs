@@ -24,6 +24,7 @@ namespace Agilent.B1500.Test.Products
     using Agilent.B1500.Transport;
     using Agilent.B1500.Transport.CSVExport.ServiceInterface;
     using Agilent.B1500.Transport.ServiceInterface;
+    using TestSetup = Agilent.B1500.Test.Methods.TestSetup;
 
     /// <summary>
     /// Manages all the test records. The user interface (e.g ODB) should use this in order to load, save, ...test records.

@@ -219,7 +219,7 @@ namespace Agilent.B1500.Test.Products
 		/// <summary>
 		/// The entry-point flag is added before the profile so both sit in the same metadata.
 		/// </summary>
-		public void ExporttoCSV( string filePath, bool bAppend, ExportingMode exportingMode, TestRecordDepot depot, ITestRecord record )
+		public void ExporttoCSV( string filePath, bool bAppend, ExportingMode exportingMode, TestRecordDepot depot = null, ITestRecord record = null )
 		{
 			MeasurementData measurementData = new MeasurementData( new MetaData(), new AnalysisSetup() );
 
@@ -243,7 +243,7 @@ namespace Agilent.B1500.Test.Products
 			}
 		}
 
-		public System.IO.MemoryStream ExporttoStream( bool bAppend, ExportingMode exportingMode, TestRecordDepot depot, ITestRecord record )
+		public System.IO.MemoryStream ExporttoStream( bool bAppend, ExportingMode exportingMode, TestRecordDepot depot = null, ITestRecord record = null )
 		{
 			System.IO.MemoryStream stream = null;
 			MeasurementData measurementData = new MeasurementData( new MetaData(), new AnalysisSetup() );
@@ -355,6 +355,16 @@ namespace Agilent.B1500.Test.Products
 			data.Save();
 			return new DataSet.Binding( data ).Clone();
 		}
+
+		#endregion
+
+		#region Fields
+
+		private TestResultProfile resultProfile;
+		private XmlAppendixMap appendices;
+		private TestSetupProvider.Binding setupProvider;
+		private DataSet.Binding dataSet;
+		private bool isRoot;
 
 		#endregion
 
