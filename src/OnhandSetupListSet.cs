@@ -300,7 +300,11 @@ namespace Agilent.B1500.Test.Products
 				// Names must be unique within the set; the empty name counts like any other.
 				if( Find(name) >= 0 ) throw new DuplicateOnhandSetupListNameException( name );
 
+				OnhandSetupList effective = GetEffectiveList();
 				GetBound( index ).Name = name;
+				// The new name can move the list: sorted again, so the saved index keeps its list.
+				bindings.Sort( new BindingComparer() );
+				SetEffectiveList( effective );
 			}
 			finally
 			{

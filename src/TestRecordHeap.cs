@@ -836,6 +836,7 @@ namespace Agilent.B1500.Test.Products
         public String[] ExportToStream(ITestRecord[] targets)
         {
             string[] array = null;
+            List<string> tempList = new List<string>();
 
             this.Export_Common(targets,
                 (bound, append) =>
@@ -845,7 +846,6 @@ namespace Agilent.B1500.Test.Products
 
                     StreamReader reader = new StreamReader(ms);
 
-                    List<string> tempList = new List<string>();
                     while (!reader.EndOfStream)
                     {
                         tempList.Add(reader.ReadLine());
