@@ -533,7 +533,7 @@ namespace Agilent.B1500.Test.Products
 
                     if (index < 0)
                     {
-                        return;
+                        continue;
                     }
 
                     Discard((TestRecord)this.records[index]);

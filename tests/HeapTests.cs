@@ -136,11 +136,16 @@ namespace Agilent.B1500.Test.Products.Tests
 		{
 			TestRecordHeap heap = TestResultManager.Records;
 			ITestRecord[] records = Fill( "A", "B", "C" );
+			ITestRecord stranger = new TestRecord( Guid.NewGuid() );
 
-			heap.Remove( new[] { records[0], records[2] } );
+			heap.Remove( new[] { records[0], stranger, records[2] } );
 
 			Assert.Equal( new[] { records[1] }, heap.ToArray() );
+			Assert.Throws<MissingTestRecordException>( () => heap.QueryResult( records[0] ) );
 			Assert.Throws<MissingTestRecordException>( () => heap.QueryResult( records[2] ) );
+			TestResultManager.Terminate();
+			TestResultManager.Reset();
+			Assert.Equal( new[] { records[1] }, TestResultManager.Records.ToArray() );
 		}
 
 		[Fact]
