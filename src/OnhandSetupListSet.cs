@@ -53,9 +53,8 @@ namespace Agilent.B1500.Test.Products
 			warmerAsserter = new AutoResetEvent( false );
 			warmerDelay = TimeSpan.FromSeconds( 1.0 );
 
-			// The warm-up thread starts with every instance and never ends, so each created set
-			// keeps one waiting thread for the life of the process; as a background thread it does
-			// not keep the process from exiting.
+			// The warm-up thread starts with every instance and ends when the set is disposed; as a
+			// background thread it does not keep the process from exiting.
 			new Thread( new ThreadStart( warmerProcedure ) ){ Priority=ThreadPriority.BelowNormal, IsBackground=true }.Start();
 		}
 
@@ -333,6 +332,8 @@ namespace Agilent.B1500.Test.Products
 				try
 				{
 					OnhandSetupList ohsl = AddBinding( name==null ? String.Empty : name.Trim() );
+					// Pointed back at the same list before the index is saved.
+					SetEffectiveList( effective );
 					Save();
 					return ohsl;
 				}
@@ -370,6 +371,7 @@ namespace Agilent.B1500.Test.Products
 						// index stays where it was, clamped on next read.
 						if( Object.ReferenceEquals( effective, ohsl )) effective = null;
 						RemoveBound( ohsl );
+						if( effective != null ) SetEffectiveList( effective );
 						Save();
 					}
 					finally
@@ -644,13 +646,13 @@ namespace Agilent.B1500.Test.Products
 		}
 
 		/// <summary>
-		/// Runs without the mutex and may create an empty effective list.
+		/// Reads the effective list as the property does, which may create and save an empty one.
 		/// </summary>
 		public void Exists( PackageTransporter transporter )
 		{
 			OnHandSetupPackage package = new OnHandSetupPackage( transporter );
 
-			OnhandSetupList effectiveList = GetEffectiveList();
+			OnhandSetupList effectiveList = EffectiveList;
 			effectiveList.Exists( package );
 		}
 
@@ -658,8 +660,17 @@ namespace Agilent.B1500.Test.Products
 		{
 			if( disposing && mutex!=null )
 			{
-				mutex.Close();
-				mutex = null;
+				// Taken under the warm-up thread's lock once that thread lets the mutex go, so the
+				// thread never holds or waits on a closed mutex; woken, it finds it gone and ends.
+				lock( warmerAsserter )
+				{
+					mutex.WaitOne();
+					if( warmer != null ) warmer.Stop();
+					mutex.ReleaseMutex();
+					mutex.Close();
+					mutex = null;
+				}
+				warmerAsserter.Set();
 			}
 
 			base.Dispose( disposing );
@@ -880,15 +891,29 @@ namespace Agilent.B1500.Test.Products
 
 		void warmerProcedure()
 		{
-			// Warmer will live forever without being terminated.
+			// Warmer lives until the set is disposed.
 			while( true )
 			{
 				warmerAsserter.WaitOne();
 
-				// Reads the bindings and assigns the warmer without the mutex; one warmer runs at
-				// a time since this loop is single-threaded.
-				warmer = GetEffectiveList().Sequence.CreateWarmer( warmerDelay );
-				warmer.Warm();
+				Warmer current;
+				lock( warmerAsserter )
+				{
+					if( mutex == null ) return;
+					mutex.WaitOne();
+				}
+				try
+				{
+					// Reads the bindings and assigns the warmer under the mutex, so a stop either
+					// comes first or stops this warmer; warmed through a local that a stop cannot
+					// null.
+					current = warmer = GetEffectiveList().Sequence.CreateWarmer( warmerDelay );
+				}
+				finally
+				{
+					mutex.ReleaseMutex();
+				}
+				current.Warm();
 				// At this point the warmer exits normally.
 			}
 		}

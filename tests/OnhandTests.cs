@@ -65,6 +65,8 @@ namespace Agilent.B1500.Test.Products.Tests
 
 			Assert.Equal( new[] { "", "A", "B" }, ListNames() );
 			Assert.Same( b, Onhands.EffectiveList );
+			OnhandSetupManager.Reset();
+			Assert.Equal( "B", Onhands.EffectiveList.Name );
 		}
 
 		[Fact]
@@ -82,10 +84,11 @@ namespace Agilent.B1500.Test.Products.Tests
 			Onhands.EffectiveList = a;
 			Onhands.SetName( a, "C" );
 			Assert.Equal( new[] { "", "B", "C" }, ListNames() );
+			Onhands.Add( "D" );
 			Onhands.Remove( b );
 
 			OnhandSetupManager.Reset();
-			Assert.Equal( new[] { "", "C" }, ListNames() );
+			Assert.Equal( new[] { "", "C", "D" }, ListNames() );
 			Assert.Equal( "C", Onhands.EffectiveList.Name );
 		}
 
@@ -278,6 +281,25 @@ namespace Agilent.B1500.Test.Products.Tests
 			Thread.Sleep( 1500 );
 
 			Assert.False( Onhands.EffectiveList.Sequence[0].Setup.IsWarm );
+		}
+
+		[Fact]
+		public void DisposedSetsEndTheirWarmUpThreads()
+		{
+			int before = Process.GetCurrentProcess().Threads.Count;
+			for( int i = 0; i < 100; i++ )
+			{
+				OnhandSetupListSet set = new OnhandSetupListSet();
+				set.StartWarmingUpEffectiveList( TimeSpan.FromSeconds( 10 ) );
+				set.Dispose();
+			}
+			Stopwatch watch = Stopwatch.StartNew();
+			while( Process.GetCurrentProcess().Threads.Count - before >= 50 && watch.Elapsed < TimeSpan.FromSeconds( 10 ) )
+			{
+				Thread.Sleep( 20 );
+			}
+
+			Assert.InRange( Process.GetCurrentProcess().Threads.Count - before, int.MinValue, 49 );
 		}
 	}
 }
