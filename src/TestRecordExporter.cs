@@ -67,7 +67,8 @@ namespace Agilent.B1500.Test.Products
             // multi-part result is never exported later.
             try
             {
-                package.InsertTestData(0, result.Pack());
+                // Piled parts follow in arrival order; the pushed head record goes in front.
+                package.AddTestData(result.Pack());
             }
             catch (AutoExportFailureException)
             {

@@ -81,6 +81,7 @@ namespace Agilent.B1500.Test.Products.Tests
 			setup.CustomExporter.Enabled = true;
 
 			TestResultManager.Recorder.Pile( Result( Setup( "Child" ), "W1", 1, false ) );
+			TestResultManager.Recorder.Pile( Result( Setup( "Next" ), "W1", 2, false ) );
 			TestResultManager.Recorder.Push( Result( Setup( "Id-Vg" ), "W1", 19 ) );
 
 			ITestRecord record = TestResultManager.Records.ToArray()[0];
@@ -88,17 +89,17 @@ namespace Agilent.B1500.Test.Products.Tests
 			Func<string, string> file = extension => Path.Combine( ExportFolder, name + extension );
 
 			XDocument image = XDocument.Load( file( ".xtr" ) );
-			Assert.Equal( new[] { "Id-Vg", "Child" }, image.Root.Elements( "TestData" ).Select( d => (string)d.Element( "TestSetup" ).Attribute( "Title" ) ) );
+			Assert.Equal( new[] { "Id-Vg", "Child", "Next" }, image.Root.Elements( "TestData" ).Select( d => (string)d.Element( "TestSetup" ).Attribute( "Title" ) ) );
 			using (ZipArchive zip = ZipFile.OpenRead( file( ".ztr" ) )) {
 				Assert.Equal( name + ".xtr", Assert.Single( zip.Entries ).Name );
-				Assert.Equal( 2, XDocument.Load( zip.Entries[0].Open() ).Root.Elements( "TestData" ).Count() );
+				Assert.Equal( 3, XDocument.Load( zip.Entries[0].Open() ).Root.Elements( "TestData" ).Count() );
 			}
 			string[] csv = File.ReadAllLines( file( ".csv" ) );
 			Assert.Equal( "TestSetup,Id-Vg", csv[0] );
 			Assert.Contains( "0.5,2E-06", csv );
 			Assert.Contains( "TestSetup,Child", csv );
 			Assert.Equal( "Workbook", XDocument.Load( file( ".xml" ) ).Root.Name.LocalName );
-			Assert.Equal( "Id-Vg,Child|2", File.ReadAllText( file( ".txt" ) ) );
+			Assert.Equal( "Id-Vg,Child,Next|2", File.ReadAllText( file( ".txt" ) ) );
 
 			string[] index = File.ReadAllLines( Path.Combine( ExportFolder, "index.txt" ) );
 			Assert.Equal( new[] { ".txt", ".xml", ".csv", ".ztr", ".xtr" }.Select( e => record + "\t->\t" + name + e ), index );
