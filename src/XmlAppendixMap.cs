@@ -103,13 +103,13 @@ namespace Agilent.B1500.Test.Products
 			Throw.ForNull( key );
 			Throw.ForNull( ms );
 
-			XmlDocument dom = this.map.Contains( key ) ? (XmlDocument)this.map[key] : CreateDom();
+			XmlDocument dom = CreateDom();
 
 			ms.Position = 0;
 			// Clearing the resolver stops loading from fetching external resources.
 			dom.XmlResolver = null;
-			// An existing document for the key is reloaded in place, so clones sharing it see the
-			// change.
+			// A new document replaces the key's one only once loaded, so clones sharing the old
+			// document keep it and a failed load leaves it as it was.
 			dom.Load( ms );
 
 			this.map[key] = dom;

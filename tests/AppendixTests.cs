@@ -42,7 +42,7 @@ namespace Agilent.B1500.Test.Products.Tests
 		}
 
 		[Fact]
-		public void SetReplacesTheDocumentThatAClonedMapShares()
+		public void SetLeavesAClonedMapAndAFailedLoadAsTheyWere()
 		{
 			XmlAppendixMap map = new XmlAppendixMap();
 			map.Set( "a", Xml( "<a />" ) );
@@ -50,10 +50,15 @@ namespace Agilent.B1500.Test.Products.Tests
 			XmlAppendixMap clone = (XmlAppendixMap)map.Clone();
 
 			map.Set( "a", Xml( "<a v=\"2\" />" ) );
+			clone.Set( "b", Xml( "<b v=\"3\" />" ) );
+			Assert.Throws<XmlException>( () => map.Set( "a", Xml( "<a" ) ) );
 
 			Assert.Equal( 2, map.Count );
 			Assert.Equal( new[] { "a", "b" }, clone.GetKeys().OrderBy( k => k ) );
-			Assert.Equal( ":a 2", Read( clone, "a" ) );
+			Assert.Equal( ":a 2", Read( map, "a" ) );
+			Assert.Equal( ":b ", Read( map, "b" ) );
+			Assert.Equal( ":a ", Read( clone, "a" ) );
+			Assert.Equal( ":b 3", Read( clone, "b" ) );
 			Assert.Equal( 0, map.GetAsMemoryStream( "none" ).Length );
 		}
 
