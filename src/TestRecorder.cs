@@ -200,18 +200,24 @@ namespace Agilent.B1500.Test.Products
             if (testKind == ETestKind.Tracing)
             {
                 // Tracing results are held until the root record marks the end of the test, then
-                // exported in arrival order and the buffer emptied.
+                // exported in arrival order and the buffer emptied, even when an export fails.
                 if (result.IsRoot) //the end of this test
                 {
                     heapQuickTestResult.Add(result);
                     int iSize = heapQuickTestResult.Count;
 
-                    for (int i = 0; i < iSize; i++)
+                    try
                     {
-                        TestResultRecord root = heapQuickTestResult[i] as TestResultRecord;
-                        ExportToCSV(root);
+                        for (int i = 0; i < iSize; i++)
+                        {
+                            TestResultRecord root = heapQuickTestResult[i] as TestResultRecord;
+                            ExportToCSV(root);
+                        }
                     }
-                    heapQuickTestResult.Clear();
+                    finally
+                    {
+                        heapQuickTestResult.Clear();
+                    }
                 }
                 else
                 {

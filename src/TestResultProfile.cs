@@ -166,9 +166,7 @@ namespace Agilent.B1500.Test.Products
 			this.Preserved = record.Preserved;
 			this.Flag = record.Flag;
 			this.Remarks = record.Remarks;
-			// Writes the field directly, so a null target from the record is not turned into an
-			// empty string here.
-			this.testTarget = record.TestTarget;
+			this.TestTarget = record.TestTarget;
 			this.DeleteTimeStamp = record.DeleteTime;
 			this.parameters = record.Parameters;
 
