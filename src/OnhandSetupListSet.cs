@@ -660,13 +660,12 @@ namespace Agilent.B1500.Test.Products
 		{
 			if( disposing && mutex!=null )
 			{
-				// Taken under the warm-up thread's lock once that thread lets the mutex go, so the
-				// thread never holds or waits on a closed mutex; woken, it finds it gone and ends.
+				// Stopped under the warm-up thread's lock: the stop waits for that thread to let the
+				// mutex go, so it never holds or waits on a closed mutex; woken, it finds it gone and
+				// ends.
 				lock( warmerAsserter )
 				{
-					mutex.WaitOne();
-					if( warmer != null ) warmer.Stop();
-					mutex.ReleaseMutex();
+					StopWarmingUpEffectiveList();
 					mutex.Close();
 					mutex = null;
 				}
