@@ -12,7 +12,7 @@ namespace Agilent.B1500.Test.Products.Tests
 {
 	public class RecorderTests : LibraryTest
 	{
-		#region Job 1: recording
+		#region Recording
 
 		[Fact]
 		public void PushedResultIsStoredWithItsSetupAndData()
@@ -67,7 +67,7 @@ namespace Agilent.B1500.Test.Products.Tests
 
 		#endregion
 
-		#region Job 2: auto-export
+		#region Auto-export
 
 		[Fact]
 		public void PushWritesOneFilePerEnabledExporterWithThePiledResults()
@@ -167,7 +167,7 @@ namespace Agilent.B1500.Test.Products.Tests
 
 		#endregion
 
-		#region Job 3: text-file export
+		#region Text-file export
 
 		[Theory]
 		[InlineData( EDelimiter.Comma, ".CSV", "0.5,2E-06" )]
@@ -209,7 +209,7 @@ namespace Agilent.B1500.Test.Products.Tests
 
 		#endregion
 
-		#region Job 4: recording setup
+		#region Recording setup
 
 		[Fact]
 		public void PreservingKeepsHeapingAndExportingAndRestoresThem()
