@@ -329,20 +329,19 @@ namespace Agilent.B1500.Test.Products
 				// Taken before adding because the new list sorts in and can move the effective
 				// index; the finally block points it back at the same list.
 				OnhandSetupList effective = GetEffectiveList();
+				OnhandSetupList ohsl;
 				try
 				{
-					OnhandSetupList ohsl = AddBinding( name==null ? String.Empty : name.Trim() );
-					// Pointed back at the same list before the index is saved.
-					SetEffectiveList( effective );
-					Save();
-					return ohsl;
+					ohsl = AddBinding( name==null ? String.Empty : name.Trim() );
 				}
 				finally
 				{
 					// Runs even when adding fails, so a duplicate-name exception still leaves the
-					// previous list selected.
+					// previous list selected; on success it comes before the index is saved.
 					SetEffectiveList( effective );
 				}
+				Save();
+				return ohsl;
 			}
 			catch( FunctionLibraryException )
 			{
@@ -371,15 +370,14 @@ namespace Agilent.B1500.Test.Products
 						// index stays where it was, clamped on next read.
 						if( Object.ReferenceEquals( effective, ohsl )) effective = null;
 						RemoveBound( ohsl );
-						if( effective != null ) SetEffectiveList( effective );
-						Save();
 					}
 					finally
 					{
 						// Reselected by reference, since removing an earlier list shifts this one
-						// down by one.
+						// down by one; this comes before the index is saved.
 						if( effective != null ) SetEffectiveList( effective );
 					}
+					Save();
 				}
 				catch( FunctionLibraryException )
 				{
